@@ -61,6 +61,7 @@ namespace PlayerBuildProgramLibrary
 {
     public class InputData
     {
+        static readonly JsonSerializerOptions s_Options = new JsonSerializerOptions { IncludeFields = true };
         readonly JsonElement m_Root;
 
         public InputData(string json)
@@ -68,7 +69,7 @@ namespace PlayerBuildProgramLibrary
             m_Root = JsonDocument.Parse(json).RootElement;
         }
 
-        public T Get<T>() => m_Root.GetProperty(typeof(T).Name).Deserialize<T>(new JsonSerializerOptions { IncludeFields = true });
+        public T Get<T>() => m_Root.GetProperty(typeof(T).Name).Deserialize<T>(s_Options);
     }
 
     public record BuildContext(InputData InputData);
