@@ -25,9 +25,9 @@ public class Program
 
     static Assembly MyResolveEventHandler(object sender, ResolveEventArgs args)
     {
-        Assembly loadComparer = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.FullName == args.Name);
-        if (null != loadComparer)
-            return loadComparer;
+        Assembly loadedAssembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.FullName == args.Name);
+        if (null != loadedAssembly)
+            return loadedAssembly;
 
         foreach (string dir in s_AssemblySearchDirs)
         {
